@@ -57,8 +57,8 @@ namespace CompleteInstall
         }
 
         /// <summary>
-        /// Options without an uninstall action (KBDBlock, PDF, HardKey, Debug) match their branch
-        /// and do nothing, so they do not fall through to unregistering files.
+        /// Options without an uninstall action (KBDBlock, PDF, HardKey, Debug, Eval) match their
+        /// branch and do nothing, so they do not fall through to unregistering files.
         /// </summary>
         public static void UninstallCommands(string install_dir, Dictionary<string, string> options)
         {
@@ -76,6 +76,9 @@ namespace CompleteInstall
             {
             }
             else if (options.ContainsKey("Debug"))
+            {
+            }
+            else if (options.ContainsKey("Eval"))
             {
             }
             else if (options.ContainsKey("Registry"))
@@ -301,11 +304,11 @@ namespace CompleteInstall
         {
             Process startProc = null;
             string exe = System.IO.Path.Combine(path, "Bin\\PROTEQ\\REGINI.exe");
-            // The ini name is relative, so REGINI resolves it against the current directory rather
-            // than the PROTEQ folder.
+            // The ini name is relative, so REGINI is started in the PROTEQ folder to resolve it.
             string args = " PROTEQ.ini";
             try
             {
+                System.IO.Directory.SetCurrentDirectory(System.IO.Path.Combine(path, "Bin\\PROTEQ"));
                 startProc = Process.Start(exe, args);
                 startProc.WaitForExit();
             }

@@ -120,10 +120,11 @@ namespace CompleteInstall.Tests
         }
 
         [Fact]
-        public void HardKey_RunsRegini()
+        public void HardKey_RunsReginiInItsFolder()
         {
             tree.Run(installPath + "-h");
             Assert.Equal(new[] { "REGINI.exe|PROTEQ.ini" }, tree.Started);
+            Assert.Equal(new[] { Path.Combine(tree.T, "Bin/PROTEQ") }, tree.Folders);
         }
 
         [Fact]
@@ -134,10 +135,13 @@ namespace CompleteInstall.Tests
         }
 
         [Fact]
-        public void Eval_RunsStudioManager()
+        public void Eval_RunsStudioManager_AndNothingOnUninst()
         {
             tree.Run(installPath + "-e");
             Assert.Equal(new[] { "Studio Manager.exe|/install" }, tree.Started);
+
+            tree.Run(installPath + "/uninst -e");
+            Assert.Empty(tree.Started);
         }
 
         [Fact]
