@@ -611,6 +611,7 @@ namespace CompleteInstall
                 return false;
 
             object registryValue = (object)pathKey.GetValue(valueName);
+            pathKey.Close();
             if (registryValue == null)
                 return false;
 
@@ -912,9 +913,9 @@ namespace CompleteInstall
                     root_key.SetValue(oems_key_name, oems_list);
                 }
 
-                // A directory is added only when the text is not already found in the list, so
+                // A directory is added only when it is not already an entry of the list, so
                 // running the same install twice does not record it twice.
-                if (directories_list.IndexOf(install_dir) < 0)
+                if (Array.IndexOf(directories_list.Split(';'), install_dir) < 0)
                 {
                     directories_list = AddItemToStringList(directories_list, install_dir, ';');
                     root_key.SetValue(company_directories_key_name, directories_list);
