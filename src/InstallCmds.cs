@@ -656,7 +656,7 @@ namespace CompleteInstall
             return v1Values.GetLength(0) - v2Values.GetLength(0);
         }
 
-        static bool InstallComFile(string filePath, bool registry, bool copyToSystem)
+        static bool InstallComFile(string filePath, bool register, bool copyToSystem)
         {
             // Returns false only for a null or empty path, an empty file name, or an empty system
             // folder; a failed copy or process start throws to the caller, and regsvr32's exit
@@ -700,13 +700,13 @@ namespace CompleteInstall
             if (isExecutable)
             {
                 exe = filePath;
-                args.Append(registry ? " /regserver" : " /unregserver");
+                args.Append(register ? " /regserver" : " /unregserver");
             }
             else
             {
                 exe = "regsvr32.exe";
                 args.Append("\"" + filePath + "\"");
-                args.Append(registry ? " /s" : " /s /u");
+                args.Append(register ? " /s" : " /s /u");
             }
 
             Process startProc = null;
