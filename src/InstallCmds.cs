@@ -610,7 +610,7 @@ namespace CompleteInstall
             if (pathKey == null)
                 return false;
 
-            object registryValue = (object)pathKey.GetValue(valueName);
+            object registryValue = pathKey.GetValue(valueName);
             pathKey.Close();
             if (registryValue == null)
                 return false;
@@ -636,7 +636,7 @@ namespace CompleteInstall
             string[] v2Values = version2.Split('.');
             // Only the fields both versions have are compared here; any extra fields only decide
             // the result at the end.
-            int length = (int)Math.Min((UInt32)v1Values.GetLength(0), (UInt32)v2Values.GetLength(0));
+            int length = Math.Min(v1Values.GetLength(0), v2Values.GetLength(0));
 
             int v1Value = 0;
             int v2Value = 0;
@@ -889,7 +889,7 @@ namespace CompleteInstall
             try
             {
                 //Open and create keys if not exist
-                Microsoft.Win32.RegistryKey root_key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(root_key_name, true); ;
+                Microsoft.Win32.RegistryKey root_key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(root_key_name, true);
                 if (root_key == null)
                     root_key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(root_key_name);
 
